@@ -1,0 +1,10 @@
+namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Extensions;
+
+public static class StringExtensions
+{
+    public static string EnsureTrailingSlash(this string value)
+    {
+        // Only '/' is checked, so a trailing backslash still gains a '/'.
+        return value.EndsWith('/') ? value : $"{value}/";
+    }
+}

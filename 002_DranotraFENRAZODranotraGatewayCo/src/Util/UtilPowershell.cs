@@ -1,0 +1,205 @@
+using System.Diagnostics;
+
+namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
+{
+    public static class UtilPowershell
+    {
+
+        /// <summary>
+        /// Copies the named script to a uniquely named .ps1 in the temp folder, so concurrent runs
+        /// never overwrite each other's copy. Returns an empty path plus a message when the script
+        /// is not found.
+        /// </summary>
+        public static async Task<(string filePath, string errorMessage)> ExtractPowerShellScript(string fileName)
+        {
+            string errorMessage = string.Empty;
+
+            string tempDir = Path.GetTempPath();
+            string scripPath = Path.Combine(tempDir, $"{Path.GetFileNameWithoutExtension(fileName)}_{Guid.NewGuid()}.ps1");
+
+            string localScriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scripts", fileName);
+            // A copy in the "scripts" folder next to the executable takes precedence over the
+            // embedded resource.
+            if (File.Exists(localScriptPath))
+            {
+                File.Copy(localScriptPath, scripPath, overwrite: true);
+                return (scripPath, errorMessage);
+            }
+
+            var asm = System.Reflection.Assembly.GetExecutingAssembly();
+            // The resource name is the namespace prefix plus the file name, so the file name must
+            // match the embedded file exactly.
+            string resourceName = $"Dranotra.FENRAZO.GatewayConfigurator.scripts.{fileName}";
+
+            using (var stream = asm.GetManifestResourceStream(resourceName))
+            {
+                if (stream == null)
+                {
+                    errorMessage = "Script di installazione NON trovato nelle risorse embedded: " + resourceName;
+                    return (string.Empty, errorMessage);
+                }
+
+                using var fileStream = File.Create(scripPath);
+                await stream.CopyToAsync(fileStream);
+
+            }
+
+            return (scripPath, errorMessage);
+        }
+
+
+        /// <summary>
+        /// Starts pwsh without waiting; the returned task completes when the process exits, and
+        /// faults on a non-zero exit code.
+        /// </summary>
+        public static Task RunScriptAsync(string fileName, string arguments = "", Action<string>? appendLine = null)
+        {
+            // RunContinuationsAsynchronously keeps awaiting code from running inline on the
+            // process event thread.
+            var tcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            var psArgs = $"-ExecutionPolicy Bypass -NoProfile -File \"{fileName}\"";
+            if (!string.IsNullOrEmpty(arguments))
+            {
+                // Arguments are appended verbatim, so the caller must quote any value containing
+                // spaces.
+                psArgs += $" {arguments}";
+            }
+
+            var psi = new ProcessStartInfo
+            {
+                FileName = "pwsh",
+                Arguments = psArgs,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                RedirectStandardInput = false,
+                CreateNoWindow = true,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+                StandardErrorEncoding = System.Text.Encoding.UTF8
+            };
+
+            var proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
+
+            DataReceivedEventHandler outHandler = (s, e) =>
+            {
+                // A null Data marks the end of the stream, not an empty line.
+                if (e.Data == null) return;
+                appendLine?.Invoke(e.Data);
+            };
+
+            DataReceivedEventHandler errHandler = (s, e) =>
+            {
+                if (e.Data == null) return;
+                appendLine?.Invoke("[ERROR] " + e.Data);
+            };
+
+            proc.OutputDataReceived += outHandler;
+            proc.ErrorDataReceived += errHandler;
+
+            // The process is disposed here and not by the caller, since this is the last point
+            // where it is used.
+            proc.Exited += (s, e) =>
+            {
+                proc.OutputDataReceived -= outHandler;
+                proc.ErrorDataReceived -= errHandler;
+
+                if (proc.ExitCode == 0)
+                    tcs.TrySetResult(null);
+                else
+                    tcs.TrySetException(new Exception($"Processo terminato con ExitCode {proc.ExitCode}."));
+
+                proc.Dispose();
+            };
+
+            if (!proc.Start())
+                throw new InvalidOperationException("Impossibile avviare il processo PowerShell.");
+
+            // Asynchronous reading must begin after Start, and both streams are read so a full
+            // pipe cannot block the script.
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
+
+            return tcs.Task;
+        }
+
+
+        /// <summary>
+        /// Collects stdout and stderr lines and completes with them and the exit code; a non-zero
+        /// exit code does not fault the task.
+        /// </summary>
+        public static Task<(IReadOnlyList<string> Output, IReadOnlyList<string> Errors, int ExitCode)> RunScriptAndCaptureOutputAsync(string fileName, CancellationToken token, string? arguments = null)
+        {
+            var tcs = new TaskCompletionSource<(IReadOnlyList<string>, IReadOnlyList<string>, int)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var outputLines = new List<string>();
+            var errorLines = new List<string>();
+
+            var psArgs = $"-ExecutionPolicy Bypass -NoProfile -File \"{fileName}\"";
+            if (!string.IsNullOrEmpty(arguments))
+            {
+                psArgs += $" {arguments}";
+            }
+
+            var psi = new ProcessStartInfo
+            {
+                FileName = "pwsh",
+                Arguments = psArgs,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                RedirectStandardInput = false,
+                CreateNoWindow = true,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+                StandardErrorEncoding = System.Text.Encoding.UTF8
+            };
+
+            var proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
+
+            DataReceivedEventHandler outHandler = (s, e) =>
+            {
+                // Handlers run on thread-pool threads, so additions are locked.
+                if (e.Data != null) { lock (outputLines) outputLines.Add(e.Data); }
+            };
+
+            DataReceivedEventHandler errHandler = (s, e) =>
+            {
+                if (e.Data != null) { lock (errorLines) errorLines.Add(e.Data); }
+            };
+
+            proc.OutputDataReceived += outHandler;
+            proc.ErrorDataReceived  += errHandler;
+
+            proc.Exited += (s, e) =>
+            {
+                proc.OutputDataReceived -= outHandler;
+                proc.ErrorDataReceived  -= errHandler;
+                tcs.TrySetResult((outputLines.AsReadOnly(), errorLines.AsReadOnly(), proc.ExitCode));
+                proc.Dispose();
+            };
+
+            if (!proc.Start())
+                throw new InvalidOperationException("Impossibile avviare il processo PowerShell.");
+
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
+
+            // Cancellation kills the whole process tree; exceptions are swallowed because the
+            // process may exit or be disposed at the same moment.
+            token.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } });
+
+            return tcs.Task;
+        }
+
+        /// <summary>
+        /// Produces the ":true" or ":false" suffix form, used for example when appending a switch
+        /// value to arguments.
+        /// </summary>
+        public static string GetBooleanAsString(bool value)
+        {
+            if (value == true)
+                return ":true";
+
+            return ":false";
+        }
+    }
+}
