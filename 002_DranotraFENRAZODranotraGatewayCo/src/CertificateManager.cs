@@ -1,3 +1,4 @@
+using Dranotra.FENRAZO.Shared;
 using Dranotra.FENRAZO.DranotraGatewayConfigurator.Extensions;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography.X509Certificates;

@@ -1,3 +1,4 @@
+using Dranotra.FENRAZO.Shared;
 using Dranotra.FENRAZO.DranotraGatewayConfigurator.DTO;
 using Dranotra.FENRAZO.DranotraGatewayConfigurator.Extensions;
 using System.Net.Http.Json;

@@ -1,3 +1,4 @@
+using Dranotra.FENRAZO.Shared;
 using Dranotra.FENRAZO.DranotraGatewayConfigurator.DTO;
 using Dranotra.FENRAZO.DranotraGatewayConfigurator.Util;
 using System.Security.Cryptography.X509Certificates;
@@ -128,7 +129,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
             try
             {
                 var tempScriptInfo = await UtilPowershell.ExtractPowerShellScript("DataGatewayAssociateLogin.ps1");
-                tempScriptPath = tempScriptInfo.path;
+                tempScriptPath = tempScriptInfo.Path;
 
                 if (!File.Exists(tempScriptPath))
                 {
@@ -173,7 +174,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
             try
             {
                 var tempScriptInfo = await UtilPowershell.ExtractPowerShellScript("DataGatewayAssociate.ps1");
-                tempScriptPath = tempScriptInfo.path;
+                tempScriptPath = tempScriptInfo.Path;
 
                 if (!File.Exists(tempScriptPath))
                 {

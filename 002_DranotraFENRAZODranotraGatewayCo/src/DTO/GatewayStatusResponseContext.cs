@@ -1,3 +1,4 @@
+using Dranotra.FENRAZO.Shared;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -2,7 +2,7 @@ using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Extensions;
+namespace Dranotra.FENRAZO.Shared;
 
 public static class OidExtensions
 {

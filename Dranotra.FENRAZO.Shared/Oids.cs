@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 
-namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
+namespace Dranotra.FENRAZO.Shared
 {
     /// <summary>
     /// Certificate oid

@@ -1,6 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 
-namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.DTO;
+namespace Dranotra.FENRAZO.Shared;
 
 /// <summary>
 /// Record gives value equality over all properties; the list compares by reference, so equal

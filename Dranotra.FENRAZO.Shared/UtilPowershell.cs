@@ -1,6 +1,6 @@
 using System.Diagnostics;
 
-namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
+namespace Dranotra.FENRAZO.Shared
 {
     public static class UtilPowershell
     {
@@ -10,7 +10,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
         /// never overwrite each other's copy. Returns an empty path plus a message when the script
         /// is not found.
         /// </summary>
-        public static async Task<(string filePath, string errorMessage)> ExtractPowerShellScript(string fileName)
+        public static async Task<(string Path, string errorMessage)> ExtractPowerShellScript(string fileName)
         {
             string errorMessage = string.Empty;
 

@@ -1,4 +1,4 @@
-namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Extensions;
+namespace Dranotra.FENRAZO.Shared;
 
 public static class StringExtensions
 {
