@@ -49,14 +49,22 @@ namespace Dranotra.FENRAZO.Shared
 
 
         /// <summary>
-        /// Starts pwsh without waiting; the returned task completes when the process exits, and
-        /// faults on a non-zero exit code.
+        /// Runs the script with no arguments, passing output and error lines to their handlers.
         /// </summary>
-        public static Task RunScriptAsync(string fileName, string arguments = "", Action<string>? appendLine = null)
+        public static Task<bool> RunScriptAsync(string fileName, CancellationToken token, Action<string>? errorLineHandler = null, Action<string>? outputLineHandler = null)
+            => RunScriptAsync(fileName, string.Empty, outputLineHandler, token, errorLineHandler);
+
+        /// <summary>
+        /// Starts pwsh without waiting; the returned task completes when the process exits, with
+        /// true on exit code 0 and false when the token cancelled the run (the process tree is
+        /// killed), and faults on any other non-zero exit code. Error lines go to
+        /// errorLineHandler, or else to appendLine with an "[ERROR] " prefix.
+        /// </summary>
+        public static Task<bool> RunScriptAsync(string fileName, string arguments = "", Action<string>? appendLine = null, CancellationToken token = default, Action<string>? errorLineHandler = null)
         {
             // RunContinuationsAsynchronously keeps awaiting code from running inline on the
             // process event thread.
-            var tcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             var psArgs = $"-ExecutionPolicy Bypass -NoProfile -File \"{fileName}\"";
             if (!string.IsNullOrEmpty(arguments))
@@ -91,7 +99,8 @@ namespace Dranotra.FENRAZO.Shared
             DataReceivedEventHandler errHandler = (s, e) =>
             {
                 if (e.Data == null) return;
-                appendLine?.Invoke("[ERROR] " + e.Data);
+                if (errorLineHandler != null) errorLineHandler(e.Data);
+                else appendLine?.Invoke("[ERROR] " + e.Data);
             };
 
             proc.OutputDataReceived += outHandler;
@@ -104,8 +113,10 @@ namespace Dranotra.FENRAZO.Shared
                 proc.OutputDataReceived -= outHandler;
                 proc.ErrorDataReceived -= errHandler;
 
-                if (proc.ExitCode == 0)
-                    tcs.TrySetResult(null);
+                if (token.IsCancellationRequested)
+                    tcs.TrySetResult(false);
+                else if (proc.ExitCode == 0)
+                    tcs.TrySetResult(true);
                 else
                     tcs.TrySetException(new Exception($"Processo terminato con ExitCode {proc.ExitCode}."));
 
@@ -120,6 +131,8 @@ namespace Dranotra.FENRAZO.Shared
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
 
+            token.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } });
+
             return tcs.Task;
         }
 
@@ -128,7 +141,7 @@ namespace Dranotra.FENRAZO.Shared
         /// Collects stdout and stderr lines and completes with them and the exit code; a non-zero
         /// exit code does not fault the task.
         /// </summary>
-        public static Task<(IReadOnlyList<string> Output, IReadOnlyList<string> Errors, int ExitCode)> RunScriptAndCaptureOutputAsync(string fileName, CancellationToken token, string? arguments = null)
+        public static Task<(IReadOnlyList<string> Outputs, IReadOnlyList<string> Errors, int ExitCode)> RunScriptAndCaptureOutputAsync(string fileName, CancellationToken token = default, string? arguments = null)
         {
             var tcs = new TaskCompletionSource<(IReadOnlyList<string>, IReadOnlyList<string>, int)>(TaskCreationOptions.RunContinuationsAsynchronously);
             var outputLines = new List<string>();
@@ -188,6 +201,46 @@ namespace Dranotra.FENRAZO.Shared
             token.Register(() => { try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { } });
 
             return tcs.Task;
+        }
+
+        /// <summary>
+        /// Looks for pwsh on the PATH and reads its version from $PSVersionTable; true only for
+        /// version 7 or later. Both outs stay null when pwsh is not found or does not answer.
+        /// </summary>
+        public static bool IsPowerShell7Installed(out Version? version, out string? exePath)
+        {
+            version = null;
+            string exeName = OperatingSystem.IsWindows() ? "pwsh.exe" : "pwsh";
+            exePath = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
+                .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
+                .Select(dir => Path.Combine(dir, exeName))
+                .FirstOrDefault(File.Exists);
+
+            if (exePath == null)
+                return false;
+
+            try
+            {
+                var psi = new ProcessStartInfo
+                {
+                    FileName = exePath,
+                    Arguments = "-NoProfile -Command $PSVersionTable.PSVersion.ToString()",
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    CreateNoWindow = true
+                };
+                using var proc = Process.Start(psi)!;
+                string text = proc.StandardOutput.ReadToEnd().Trim();
+                proc.WaitForExit();
+                // A pre-release label such as "7.6.0-preview.2" is dropped before parsing.
+                Version.TryParse(text.Split('-')[0], out version);
+            }
+            catch
+            {
+                version = null;
+            }
+
+            return version is { Major: >= 7 };
         }
 
         /// <summary>

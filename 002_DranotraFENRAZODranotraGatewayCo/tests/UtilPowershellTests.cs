@@ -8,6 +8,8 @@ public class UtilPowershellTests
     [Theory]
     [InlineData("DataGatewayAssociateLogin.ps1")]
     [InlineData("DataGatewayAssociate.ps1")]
+    [InlineData("DataGatewayModuleStatus.ps1")]
+    [InlineData("DataGatewayModuleSetup.ps1")]
     public async Task ExtractPowerShellScript_WritesTheEmbeddedScript(string name)
     {
         var (path, errorMessage) = await UtilPowershell.ExtractPowerShellScript(name);
@@ -21,6 +23,56 @@ public class UtilPowershellTests
         {
             if (File.Exists(path)) File.Delete(path);
         }
+    }
+
+    [Fact]
+    public async Task RunScriptAsync_PassesOutputAndErrorLinesAndAnswersTrue()
+    {
+        var script = await WriteScript("Write-Output 'first'; [Console]::Error.WriteLine('problem'); Write-Output 'second'");
+        var lines = new List<string>();
+
+        bool ok = await UtilPowershell.RunScriptAsync(script, "", line => { lock (lines) lines.Add(line); });
+
+        Assert.True(ok);
+        Assert.Contains("first", lines);
+        Assert.Contains("second", lines);
+        Assert.Contains("[ERROR] problem", lines);
+    }
+
+    [Fact]
+    public async Task RunScriptAsync_FaultsOnANonZeroExitCode()
+    {
+        var script = await WriteScript("exit 3");
+
+        var ex = await Assert.ThrowsAsync<Exception>(() => UtilPowershell.RunScriptAsync(script, CancellationToken.None));
+        Assert.Contains("ExitCode 3", ex.Message);
+    }
+
+    [Fact]
+    public async Task RunScriptAsync_AnswersFalseWhenTheTokenCancelsTheRun()
+    {
+        var script = await WriteScript("Write-Output 'started'; Start-Sleep -Seconds 60");
+        using var cts = new CancellationTokenSource();
+
+        var run = UtilPowershell.RunScriptAsync(script, cts.Token, errorLineHandler: null, outputLineHandler: _ => cts.Cancel());
+
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(30))));
+        Assert.False(await run);
+    }
+
+    [Fact]
+    public void IsPowerShell7Installed_FindsPwshAndItsVersion()
+    {
+        Assert.True(UtilPowershell.IsPowerShell7Installed(out Version? version, out string? exePath));
+        Assert.True(version!.Major >= 7);
+        Assert.True(File.Exists(exePath));
+    }
+
+    private static async Task<string> WriteScript(string text)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"test_{Guid.NewGuid()}.ps1");
+        await File.WriteAllTextAsync(path, text);
+        return path;
     }
 
     private static string FindRepositoryRoot()

@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Dranotra.FENRAZO.AdminCenter.Extension;
-using Dranotra.FENRAZO.Shared.Oids;
+using static Dranotra.FENRAZO.Shared.Oids;
 
 namespace Dranotra.FENRAZO.AdminCenter.Infrastructure;
 

@@ -1,10 +1,11 @@
+using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Dranotra.FENRAZO.AdminCenter.Extension;
 using Dranotra.FENRAZO.AdminCenter.Infrastructure.DTO.Databases;
-using Dranotra.FENRAZO.AdminCenter.Infrastructure.DTO.Gateway;
+using Dranotra.FENRAZO.Shared;
 using Dranotra.FENRAZO.AdminCenter.Infrastructure.DTO.HealthCheck;
 using Dranotra.FENRAZO.AdminCenter.Infrastructure.DTO.License;
 

@@ -19,6 +19,7 @@ using Dranotra.FENRAZO.AdminCenter.Services;
 using Dranotra.FENRAZO.AdminCenter.Views;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
+using Dranotra.FENRAZO.Shared;
 
 namespace Dranotra.FENRAZO.AdminCenter.ViewModels
 {
@@ -265,7 +266,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                 // licence allows five companies.
                 CounterAttivazione = $"? di {_envInfo?.LicenseMaxCompanies ?? 0}";
 
-                LicenseStatusResponse? status = await _client.StatusLicense(number: LicenseNumber);
+                LicenseStatusResponse? status = await _client.StatusLicense(licenseNumber: LicenseNumber);
                 if (status != null)
                 {   
                     // Sums active databases across all devices; a null device list counts as zero,

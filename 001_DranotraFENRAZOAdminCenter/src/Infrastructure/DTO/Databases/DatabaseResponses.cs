@@ -1,0 +1,17 @@
+namespace Dranotra.FENRAZO.AdminCenter.Infrastructure.DTO.Databases;
+
+internal class RegisterDatabaseResponse
+{
+}
+
+internal class UnregisterDatabaseResponse
+{
+}
+
+internal class DatabaseDetailResponse
+{
+}
+
+internal class TestConnectionResponse
+{
+}
