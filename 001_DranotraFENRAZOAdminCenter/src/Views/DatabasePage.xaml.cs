@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using Dranotra.FENRAZO.AdminCenter.Services;
+using Dranotra.FENRAZO.AdminCenter.ViewModels;
 
 namespace Dranotra.FENRAZO.AdminCenter.Views;
 
@@ -8,5 +9,6 @@ public partial class DatabasePage : UserControl
     public DatabasePage(IProgressService progress, IDialogService dialog, INavigationService navigationService)
     {
         InitializeComponent();
+        DataContext = new DatabaseViewModel(progress, dialog);
     }
 }
