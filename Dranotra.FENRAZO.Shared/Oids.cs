@@ -145,8 +145,8 @@ namespace Dranotra.FENRAZO.Shared
                     // OpenSubKey returns null if the key is missing, and then nothing is written.
                     if (key != null)
                     {
-                        // Create a subkey for this OID
-                        var oidKeyPath = $"{oid.Value}!1";
+                        // Create a subkey for this OID in group 6, the extension group
+                        var oidKeyPath = $"{oid.Value}!6";
 
                         using RegistryKey oidKey = key.CreateSubKey(oidKeyPath);
 

@@ -110,6 +110,9 @@ namespace Dranotra.FENRAZO.Shared
             // where it is used.
             proc.Exited += (s, e) =>
             {
+                // Exited can come before the readers reach the end of the streams; WaitForExit()
+                // without a timeout waits for them, so no trailing line is lost.
+                proc.WaitForExit();
                 proc.OutputDataReceived -= outHandler;
                 proc.ErrorDataReceived -= errHandler;
 
@@ -184,6 +187,8 @@ namespace Dranotra.FENRAZO.Shared
 
             proc.Exited += (s, e) =>
             {
+                // As above: the lists are complete once both streams reached their end.
+                proc.WaitForExit();
                 proc.OutputDataReceived -= outHandler;
                 proc.ErrorDataReceived  -= errHandler;
                 tcs.TrySetResult((outputLines.AsReadOnly(), errorLines.AsReadOnly(), proc.ExitCode));

@@ -40,6 +40,17 @@ public class UtilPowershellTests
     }
 
     [Fact]
+    public async Task RunScriptAsync_HandsEveryLineToASlowHandlerBeforeItCompletes()
+    {
+        var script = await WriteScript("1..50 | ForEach-Object { \"line $_\" }");
+        int count = 0;
+
+        await UtilPowershell.RunScriptAsync(script, "", _ => { Thread.Sleep(20); Interlocked.Increment(ref count); });
+
+        Assert.Equal(50, count);
+    }
+
+    [Fact]
     public async Task RunScriptAsync_FaultsOnANonZeroExitCode()
     {
         var script = await WriteScript("exit 3");
