@@ -34,8 +34,8 @@ internal class DranotraEnvironment
         // minus any leading '$'; "DranotraEvolutionBLS$SQLEXPR" gives ".\SQLEXPR".
         string sqlServer = execPath.Parent.Name.Substring("DranotraEvolutionBLS".Length).TrimStart('$');
 
-        // An empty suffix yields ".\", meaning the default local instance.
-        sqlServer = !string.IsNullOrWhiteSpace(sqlServer) ? @".\" + sqlServer : @".\";
+        // An empty suffix yields ".", meaning the default local instance.
+        sqlServer = !string.IsNullOrWhiteSpace(sqlServer) ? @".\" + sqlServer : ".";
         return sqlServer;
     }
 

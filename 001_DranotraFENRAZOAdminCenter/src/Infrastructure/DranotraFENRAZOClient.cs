@@ -367,9 +367,9 @@ internal class DranotraFENRAZOClient : IDisposable
             }
         }
 
-        // Reached on end of stream or cancellation; both are reported as completed, not as
-        // failure.
-        return (true, null);
+        // Reached on end of stream or cancellation before the server marked the job completed:
+        // the job did not finish here, so it is reported as a failure.
+        return (false, "Lo streaming SSE si è interrotto prima del completamento dell'operazione.");
     }
 
     #region Admin API Key Operations
@@ -515,7 +515,7 @@ internal class DranotraFENRAZOClient : IDisposable
             }
         }
 
-        return (true, null);
+        return (false, "Lo streaming SSE si è interrotto prima del completamento dell'operazione.");
     }
 
     #endregion

@@ -30,8 +30,9 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             if (connection == null)
             {
                 connection = new SqlConnection(connectionString);
-                await connection.OpenAsync();
+                // Owned before opening, so a failed first open still leaves it for Dispose.
                 ownsConnection = true;
+                await connection.OpenAsync();
             }
             else if (connection.State != ConnectionState.Open)
             {
@@ -56,8 +57,8 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
 
         public async Task<bool> ExistsAsync(string schemaName, string tableName, string propertyName, string columnName = null)
         {
-            // A null columnName selects the table-level query. Otherwise sys.columns is joined on
-            // minor_id = column_id to target that column.
+            // A null columnName selects the table-level query (minor_id = 0, the table itself).
+            // Otherwise sys.columns is joined on minor_id = column_id to target that column.
             string sql = (columnName == null) ? @"
             SELECT 1
             FROM sys.extended_properties ep
@@ -65,6 +66,7 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             INNER JOIN sys.schemas s ON t.schema_id = s.schema_id
             WHERE s.name = @schema
               AND t.name = @table
+              AND ep.minor_id = 0
               AND ep.name = @property
         " : @"
             SELECT 1
@@ -111,6 +113,7 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             INNER JOIN sys.schemas s ON t.schema_id = s.schema_id
             WHERE s.name = @schema
               AND t.name = @table
+              AND ep.minor_id = 0
               AND ep.name = @property
         " : @"
             SELECT ep.value

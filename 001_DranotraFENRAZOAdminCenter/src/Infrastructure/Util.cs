@@ -81,9 +81,11 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             try
             {
                 using ServiceController sc = new ServiceController(serviceName);
-                if (sc.Status != ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
+                if (sc.Status != ServiceControllerStatus.Stopped)
                 {
-                    sc.Stop();
+                    // A service already stopping is only waited for: Stop would throw on it.
+                    if (sc.Status != ServiceControllerStatus.StopPending)
+                        sc.Stop();
                     // Gives up after 30 s. The resulting timeout exception is turned into false
                     // below.
                     sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30.0));

@@ -8,7 +8,7 @@ public record DialogInfoItem(string Label, string Value);
 
 /// <summary>
 /// Holds the state of a single in-app dialog. Only one dialog is tracked at a time: a new Show call
-/// replaces _tcs, and the earlier awaiter is never completed.
+/// replaces _tcs, and the earlier awaiter completes with false, as on Cancel.
 /// </summary>
 public class DialogService : IDialogService
 {
@@ -77,6 +77,7 @@ public class DialogService : IDialogService
     {
         // RunContinuationsAsynchronously keeps the caller's continuation from running inline
         // inside Confirm or Cancel while the state change is still being raised.
+        _tcs?.TrySetResult(false);
         _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         IsVisible = true;

@@ -663,11 +663,10 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
 
                 if (!File.Exists(scriptPath))
                 {
+                    progress.End();
                     await _dialog.ShowErrorAsync(
                         "Installazione modulo per installazione Data Gateway",
                         "Impossibile creare il file temporaneo per lo script di installazione");
-                    // The early return skips progress.End, so the busy state begun above stays
-                    // open on this path.
                     return;
                 }
 
@@ -699,6 +698,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
             }
             catch (System.Exception ex)
             {
+                progress.End();
                 await _dialog.ShowErrorAsync(
                     "Errore installazione",
                     "Errore durante l'installazione del modulo PowerShell:" + Environment.NewLine +
