@@ -28,7 +28,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
             // unexpired. They must also carry both device-id extensions and the Sql EKU. When
             // several match, the newest NotBefore wins. The result is null when none match.
             return store.Certificates
-                .Find(X509FindType.FindBySubjectName, "Dranotra Device Id", validOnly: true)
+                .Find(X509FindType.FindBySubjectName, Constants.DranotraDeviceId, validOnly: true)
                 .OfType<X509Certificate2>()
                 .Where(c => c.NotAfter > DateTimeOffset.UtcNow)
                 .Where(c => c.Extensions.OfType<X509Extension>().Any(e => e.Oid?.Value == Oids.Custom.HwDeviceId.Value))

@@ -27,12 +27,12 @@ internal class DranotraEnvironment
 
         // The executable is expected one folder below the install folder whose name carries the
         // instance; any other layout cannot be resolved.
-        if (!execPath.Parent!.Name.StartsWith("DranotraEvolutionBLS"))
+        if (!execPath.Parent!.Name.StartsWith(Constants.FolderNameBLS))
             throw new InvalidOperationException("Impossibile determinare istanza SQL: percorso eseguibile inaspettato.");
 
         // The instance name is whatever follows "DranotraEvolutionBLS" in the parent folder name,
         // minus any leading '$'; "DranotraEvolutionBLS$SQLEXPR" gives ".\SQLEXPR".
-        string sqlServer = execPath.Parent.Name.Substring("DranotraEvolutionBLS".Length).TrimStart('$');
+        string sqlServer = execPath.Parent.Name.Substring(Constants.FolderNameBLS.Length).TrimStart('$');
 
         // An empty suffix yields ".", meaning the default local instance.
         sqlServer = !string.IsNullOrWhiteSpace(sqlServer) ? @".\" + sqlServer : ".";

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Dranotra.FENRAZO.AdminCenter.Common;
 using Dranotra.FENRAZO.AdminCenter.Infrastructure;
 using Dranotra.FENRAZO.AdminCenter.Views;
 using Dranotra.FENRAZO.AdminCenter.Models;
@@ -90,8 +91,8 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
 
             var adminCenterVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
-            AppTitle = $"{"Dranotra Evolution BI Admin Center"} v. {adminCenterVersion?.Major}.{adminCenterVersion?.Minor}.{adminCenterVersion?.Build} - Istanza: {sqlInstance}";
-            AppDescription = "Dranotra Evolution BI Admin Center";
+            AppTitle = $"{Constants.ApplicationName} v. {adminCenterVersion?.Major}.{adminCenterVersion?.Minor}.{adminCenterVersion?.Build} - Istanza: {sqlInstance}";
+            AppDescription = Constants.ApplicationName;
 
             _dialog = dialog;
             _dialog.StateChanged += OnDialogStateChanged;

@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using Dranotra.FENRAZO.AdminCenter.Common;
 using Dranotra.FENRAZO.AdminCenter.Infrastructure;
 using Dranotra.FENRAZO.AdminCenter.Infrastructure.DTO.License;
 using Dranotra.FENRAZO.AdminCenter.Models;
@@ -535,7 +536,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                 {
                     // The gateway counts as present once the service is installed, whatever state
                     // it is in; that state only goes into the message.
-                    var serviceStatus = Util.CheckServiceStatus("PBIEgwService", out bool isInstalled, out string message);
+                    var serviceStatus = Util.CheckServiceStatus(Constants.DataGatewayServiceName, out bool isInstalled, out string message);
                     if (isInstalled)
                     {
                         serviceDataGateawayPrerequisite.IsSatisfied = true;

@@ -20,7 +20,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
 
                 // Cerca cert precedenti con lo stesso subject
                 var existing = store.Certificates
-                    .Find(X509FindType.FindBySubjectName, "Dranotra Device Gateway Id", validOnly: false);
+                    .Find(X509FindType.FindBySubjectName, Constants.CertName, validOnly: false);
 
                 // Every match is removed, including expired ones, because validOnly is false, so
                 // at most the new certificate remains.
@@ -51,7 +51,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
 
                 // The subject lookup is a substring match, so this removes every certificate whose
                 // subject contains this name.
-                var existing = store.Certificates.Find(X509FindType.FindBySubjectName, "Dranotra Device Gateway Id", validOnly: false);
+                var existing = store.Certificates.Find(X509FindType.FindBySubjectName, Constants.CertName, validOnly: false);
 
                 foreach (var c in existing)
                 {
