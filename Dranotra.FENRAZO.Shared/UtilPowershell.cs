@@ -254,7 +254,7 @@ namespace Dranotra.FENRAZO.Shared
         /// </summary>
         public static string GetBooleanAsString(bool value)
         {
-            if (value == true)
+            if (value)
                 return ":true";
 
             return ":false";

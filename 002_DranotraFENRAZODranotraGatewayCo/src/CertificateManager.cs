@@ -29,11 +29,10 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
             // several match, the newest NotBefore wins. The result is null when none match.
             return store.Certificates
                 .Find(X509FindType.FindBySubjectName, Constants.DranotraDeviceId, validOnly: true)
-                .OfType<X509Certificate2>()
                 .Where(c => c.NotAfter > DateTimeOffset.UtcNow)
-                .Where(c => c.Extensions.OfType<X509Extension>().Any(e => e.Oid?.Value == Oids.Custom.HwDeviceId.Value))
-                .Where(c => c.Extensions.OfType<X509Extension>().Any(e => e.Oid?.Value == Oids.Custom.SwDeviceId.Value))
-                .Where(c => c.IsEkuPresent(Oids.Custom.DranotraSqlClient.Value.ToString()))
+                .Where(c => c.Extensions.Any(e => e.Oid?.Value == Oids.Custom.HwDeviceId.Value))
+                .Where(c => c.Extensions.Any(e => e.Oid?.Value == Oids.Custom.SwDeviceId.Value))
+                .Where(c => c.IsEkuPresent(Oids.Custom.DranotraSqlClient.Value))
                 .OrderByDescending(c => c.NotBefore)
                 .FirstOrDefault();
         }

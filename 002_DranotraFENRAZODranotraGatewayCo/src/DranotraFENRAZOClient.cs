@@ -140,23 +140,14 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
             // The body is read before the status check so both branches can use it.
             var string_content = await response.Content.ReadAsStringAsync();
 
-            var options = new JsonSerializerOptions
-            {
-                PropertyNameCaseInsensitive = true
-            };
-
             if (response.IsSuccessStatusCode)
             {
-                // This uses the source-generated context, so the options object above has no
-                // effect on deserialization.
+                // The source-generated context reads the names without regard to case.
                 return JsonSerializer.Deserialize(string_content, GatewayStatusResponseContext.Default.GatewayStatusResponse) ?? throw new InvalidOperationException("Failed to deserialize response content.");
             }
             else
             {
-                // The content was already read into string_content. This second read returns the
-                // buffered body.
-                var string_content_error = await response.Content.ReadAsStringAsync(cancellationToken);
-                throw new InvalidOperationException($"Failed to retrieve gateway status. Status Code: {response.StatusCode}, Content: {string_content_error}");
+                throw new InvalidOperationException($"Failed to retrieve gateway status. Status Code: {response.StatusCode}, Content: {string_content}");
             }
         }
 

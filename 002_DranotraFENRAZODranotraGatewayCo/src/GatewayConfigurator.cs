@@ -142,7 +142,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
                 sbArgs.Append($"-RecoveryKey \"{SanitizeArgument(recoveryKey)}\" ");
                 // Duplicate principal ids are dropped, and the rest are passed as one
                 // comma-separated argument. GUIDs hold no quotes, so no sanitizing is needed.
-                sbArgs.Append($"-GatewayPrincipalObjectIds \"{string.Join<Guid>(',', (principalObjectIds).Distinct())}\" ");
+                sbArgs.Append($"-GatewayPrincipalObjectIds \"{string.Join<Guid>(',', principalObjectIds.Distinct())}\" ");
                 sbArgs.Append($"-ExpectedTenantDomain \"tenant-domain.example\" "); 
 
                 if (forceReconfigure)
@@ -191,7 +191,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
                 sbArgs.Append($"-ApplicationId \"{SanitizeArgument(applicationId)}\" ");
                 sbArgs.Append($"-CertificateThumbprint \"{certGateway.Thumbprint}\" ");
                 sbArgs.Append($"-TenantId \"{SanitizeArgument(tenantId)}\" ");
-                sbArgs.Append($"-GatewayPrincipalObjectIds \"{string.Join<Guid>(',', (principalObjectIds).Distinct())}\" ");
+                sbArgs.Append($"-GatewayPrincipalObjectIds \"{string.Join<Guid>(',', principalObjectIds.Distinct())}\" ");
 
                 if (forceReconfigure)
                 {

@@ -50,7 +50,7 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
 
                 bool result = await configurator.Configure(licenseNumber, gatewayName, machineName, forceReconfigure, apiUrl);
 
-                return result == false ? 1 : 0;
+                return result ? 0 : 1;
             }
             catch (Exception ex)
             {

@@ -18,12 +18,11 @@ internal class CertificateManager
 
         return store.Certificates
             .Find(X509FindType.FindBySubjectName, "Dranotra Device Id", validOnly: false)
-            .OfType<X509Certificate2>()
             .Where(c => new DateTimeOffset(c.NotAfter) > DateTimeOffset.UtcNow)
-            .Where(c => c.Extensions.OfType<X509Extension>()
-                 .Any(e => e.Oid?.Value == Shared.Oids.Custom.HwDeviceId.Value))
-            .Where(c => c.Extensions.OfType<X509Extension>()
-                 .Any(e => e.Oid?.Value == Shared.Oids.Custom.SwDeviceId.Value))
+            .Where(c => c.Extensions
+                 .Any(e => e.Oid?.Value == Custom.HwDeviceId.Value))
+            .Where(c => c.Extensions
+                 .Any(e => e.Oid?.Value == Custom.SwDeviceId.Value))
             .Where(c => c.IsEkuPresent(Custom.DranotraSqlClient.Value))
             .OrderByDescending(c => c.NotBefore)
             .FirstOrDefault();

@@ -11,8 +11,8 @@ using System.Text;
 internal class DranotraEnvironment
 {
     public static string GetAppDescription() =>
-        System.Reflection.Assembly.GetEntryAssembly()
-                     ?.GetCustomAttribute<System.Reflection.AssemblyDescriptionAttribute>()
+        Assembly.GetEntryAssembly()
+                     ?.GetCustomAttribute<AssemblyDescriptionAttribute>()
                      ?.Description ?? string.Empty;
 
 
@@ -27,7 +27,7 @@ internal class DranotraEnvironment
 
         // The executable is expected one folder below the install folder whose name carries the
         // instance; any other layout cannot be resolved.
-        if (!execPath.Parent!.Name.StartsWith(Constants.FolderNameBLS))
+        if (!execPath.Parent.Name.StartsWith(Constants.FolderNameBLS))
             throw new InvalidOperationException("Impossibile determinare istanza SQL: percorso eseguibile inaspettato.");
 
         // The instance name is whatever follows "DranotraEvolutionBLS" in the parent folder name,
@@ -197,7 +197,7 @@ internal class DranotraEnvironment
                 info.DbCreationDate = reader.IsDBNull(0) ? null : reader.GetDateTime(0).ToUniversalTime();
 
                 sqlConn.Close();
-            };
+            }
 
             return info;
         }

@@ -180,7 +180,7 @@ internal class DranotraFENRAZOClient : IDisposable
 
         // The broker GUID is sent as its default "D" string, e.g.
         // 00000000-0000-0000-0000-000000000000 layout.
-        var request = new DTO.Databases.RegisterDatabaseRequest
+        var request = new RegisterDatabaseRequest
         {
             SqlServerName = dranotraEnvInfo.SqlServerName,
             SqlServerGuid = dranotraEnvInfo.SqlServerBrokerGuid.ToString(),
@@ -237,7 +237,7 @@ internal class DranotraFENRAZOClient : IDisposable
 
         var requestUrl = baseUrl + "/v2/Databases('" + dranotraEnvInfo.LicenseNumber + "')/unregister";
 
-        var request = new DTO.Databases.UnregisterDatabaseRequest
+        var request = new UnregisterDatabaseRequest
         {
             SqlServerName = dranotraEnvInfo.SqlServerName,
             SqlServerGuid = dranotraEnvInfo.SqlServerBrokerGuid.ToString(),
@@ -251,7 +251,7 @@ internal class DranotraFENRAZOClient : IDisposable
 
         // The error path is checked before reading the body, so the body is consumed only once,
         // either here or inside CreateApiExceptionAsync.
-        if (response.IsSuccessStatusCode == false)
+        if (!response.IsSuccessStatusCode)
         {
             throw await CreateApiExceptionAsync(response, "Disattivazione ambiente Business Intelligence", requestUrl, cancellationToken);
         }

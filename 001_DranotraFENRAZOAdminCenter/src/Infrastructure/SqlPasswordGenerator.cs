@@ -64,7 +64,7 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
         /// </summary>
         private static void EnsureCategory(StringBuilder sb, string set, int seed)
         {
-            bool hasCategory = sb.ToString().Any((char c) => set.IndexOf(c) >= 0);
+            bool hasCategory = sb.ToString().Any(c => set.IndexOf(c) >= 0);
             if (!hasCategory)
             {
                 int idx = seed % sb.Length;

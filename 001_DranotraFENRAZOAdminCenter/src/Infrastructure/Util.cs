@@ -60,7 +60,7 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             errorMessage = string.Empty;
             try
             {
-                using ServiceController? sc = new ServiceController(serviceName);
+                using ServiceController sc = new ServiceController(serviceName);
                 if (sc.Status != ServiceControllerStatus.Running)
                 {
                     sc.Start();
@@ -127,7 +127,7 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             isInstalled = false;
             try
             {
-                using ServiceController? sc = new ServiceController(serviceName);
+                using ServiceController sc = new ServiceController(serviceName);
                 ServiceControllerStatus status = sc.Status;
                 isInstalled = true;
                 return status;
@@ -146,11 +146,11 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
         {
             if (string.IsNullOrWhiteSpace(serviceName))
             {
-                throw new ArgumentException("Service name cannot be null or empty.", "serviceName");
+                throw new ArgumentException("Service name cannot be null or empty.", nameof(serviceName));
             }
             try
             {
-                using ServiceController? sc = new ServiceController(serviceName);
+                using ServiceController sc = new ServiceController(serviceName);
                 return sc.Status == ServiceControllerStatus.Running;
             }
             catch (InvalidOperationException)

@@ -58,11 +58,11 @@ public class NavigationService : INavigationService, INotifyPropertyChanged
         where TView : class
     {
         UserControl? view = null;
-        if (_isMenuNavigationEnabled == false)
+        if (!_isMenuNavigationEnabled)
         {
             // The warning is not awaited, so navigation returns at once while the dialog is still
             // open.
-            _=  _dialogService.ShowWarningAsync("Accesso non consentito", _messageOnDisabledNavigation);   
+            _ = _dialogService.ShowWarningAsync("Accesso non consentito", _messageOnDisabledNavigation);
             return Task.CompletedTask;
         }
 

@@ -246,7 +246,6 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
             {
                 await _dialog.ShowInfoAsync(title: "Apertura manuale utente", message: "Manuale utente non disponibile.");
             }
-            return;
         }
 
         private void OnProgressStateChanged(object sender, EventArgs e)

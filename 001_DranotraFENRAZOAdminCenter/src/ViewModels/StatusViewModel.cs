@@ -348,7 +348,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
 
                         // Se IsIntegratedSecurityOnly è 1, l'autenticazione è solo Windows
                         // Se è 0, l'autenticazione è anche SQL (miste)
-                        if (result != null && result is int isWindowsAuthOnly && isWindowsAuthOnly == 1)
+                        if (result is int isWindowsAuthOnly && isWindowsAuthOnly == 1)
                         {
                             dbPrerequisite.IsSatisfied = false;
                             dbPrerequisite.Status = STATUS_WARNING;
@@ -378,8 +378,8 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                 {
                     try
                     {
-                    Version? buildVersion = Assembly.GetExecutingAssembly().GetName().Version;
-                    await _client.AboutInfo(buildVersion);
+                        Version? buildVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                        await _client.AboutInfo(buildVersion);
 
                         apiPrerequisite.IsSatisfied = true;
                         apiPrerequisite.Status = STATUS_OK;
@@ -470,7 +470,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                             try
                             {
                                 var res = await UtilPowershell.RunScriptAndCaptureOutputAsync(
-                                    checkModuleScript.Path!);
+                                    checkModuleScript.Path);
 
                                 string output = string.Join(Environment.NewLine, res.Outputs);
                                 // The script's output lines are joined and read as one JSON
@@ -504,7 +504,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                             {
                                 moduleInstallerPrerequisite.IsSatisfied = true;
                                 moduleInstallerPrerequisite.Status = STATUS_OK;
-                                moduleInstallerPrerequisite.Message = "Modulo PowerShell per Data Gateway rilevato. Versione rilevata: " +outputResult.CurrentVersion! + ". Si consiglia di aggiornare il modulo solo nel caso in cui il Data Gateway NON sia già installato e configurato.";
+                                moduleInstallerPrerequisite.Message = "Modulo PowerShell per Data Gateway rilevato. Versione rilevata: " + outputResult.CurrentVersion + ". Si consiglia di aggiornare il modulo solo nel caso in cui il Data Gateway NON sia già installato e configurato.";
 
                                 moduleInstallerPrerequisite.CanExecuteCommand = true;
                                 moduleInstallerPrerequisite.CommandButtonText = "Aggiorna modulo Powershell";
@@ -513,7 +513,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                             {
                                 moduleInstallerPrerequisite.IsSatisfied = true;
                                 moduleInstallerPrerequisite.Status = STATUS_OK;
-                                moduleInstallerPrerequisite.Message = "Modulo PowerShell per Data Gateway rilevato ed aggiornato. Versione rilevata: " + outputResult.CurrentVersion!;
+                                moduleInstallerPrerequisite.Message = "Modulo PowerShell per Data Gateway rilevato ed aggiornato. Versione rilevata: " + outputResult.CurrentVersion;
 
                                 moduleInstallerPrerequisite.CanExecuteCommand = false;
                             }
@@ -638,7 +638,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
         /// </summary>
         private async Task InstallPowerShellModule(PrerequisiteItem item)
         {
-            Views.OperationReportWindow? logWindow = null;
+            OperationReportWindow? logWindow = null;
             try
             {
                 ClearOperationOutput();
@@ -647,7 +647,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                 if (_cts.IsCancellationRequested)
                     _cts = new CancellationTokenSource();
 
-                logWindow = new Views.OperationReportWindow
+                logWindow = new OperationReportWindow
                 {
                     DataContext = this,
                     Owner = Application.Current.MainWindow
@@ -660,7 +660,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                 progress.Begin("Installazione modulo PowerShell in corso...");
 
                 var extractedScript = await UtilPowershell.ExtractPowerShellScript("DataGatewayModuleSetup.ps1");
-                var scriptPath = extractedScript.Path!;
+                var scriptPath = extractedScript.Path;
 
                 if (!File.Exists(scriptPath))
                 {
@@ -794,10 +794,7 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
             }
             else
             {
-                Application.Current?.Dispatcher?.Invoke( delegate()
-                {
-                    return OperationOutput += text + Environment.NewLine;
-                });
+                Application.Current?.Dispatcher?.Invoke(() => OperationOutput += text + Environment.NewLine);
             }
         
             // Raised on the calling thread after the append; WPF bindings pass notifications on to
