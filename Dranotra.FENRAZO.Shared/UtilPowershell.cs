@@ -15,15 +15,15 @@ namespace Dranotra.FENRAZO.Shared
             string errorMessage = string.Empty;
 
             string tempDir = Path.GetTempPath();
-            string scripPath = Path.Combine(tempDir, $"{Path.GetFileNameWithoutExtension(fileName)}_{Guid.NewGuid()}.ps1");
+            string scriptPath = Path.Combine(tempDir, $"{Path.GetFileNameWithoutExtension(fileName)}_{Guid.NewGuid()}.ps1");
 
             string localScriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scripts", fileName);
             // A copy in the "scripts" folder next to the executable takes precedence over the
             // embedded resource.
             if (File.Exists(localScriptPath))
             {
-                File.Copy(localScriptPath, scripPath, overwrite: true);
-                return (scripPath, errorMessage);
+                File.Copy(localScriptPath, scriptPath, overwrite: true);
+                return (scriptPath, errorMessage);
             }
 
             var asm = System.Reflection.Assembly.GetExecutingAssembly();
@@ -39,12 +39,12 @@ namespace Dranotra.FENRAZO.Shared
                     return (string.Empty, errorMessage);
                 }
 
-                using var fileStream = File.Create(scripPath);
+                using var fileStream = File.Create(scriptPath);
                 await stream.CopyToAsync(fileStream);
 
             }
 
-            return (scripPath, errorMessage);
+            return (scriptPath, errorMessage);
         }
 
 

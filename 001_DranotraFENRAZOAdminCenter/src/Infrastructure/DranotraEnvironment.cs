@@ -109,14 +109,14 @@ internal class DranotraEnvironment
             if (!results.ContainsKey("LicF_ChkMode") || !results.ContainsKey("LicF_Id"))
                 throw new InvalidOperationException("Impossibile recuperare i campi della licenza. Verifica che il License Manager sia correttamente avviato.");
 
-            var temp0 = results["LicF_ChkMode"];
-            var temp1 = results["LicF_Id"];
+            var chkModeValue = results["LicF_ChkMode"];
+            var idValue = results["LicF_Id"];
             int chkMode;
             // The values arrive as object from GetValue, so a non-int column type is rejected
             // rather than converted.
-            if (temp0 is int valueI0)
+            if (chkModeValue is int chkModeInt)
             {
-                chkMode = valueI0;
+                chkMode = chkModeInt;
             }
             else
             {
@@ -124,9 +124,9 @@ internal class DranotraEnvironment
             }
 
             int id;
-            if (temp1 is int valueI1)
+            if (idValue is int idInt)
             {
-                id = valueI1;
+                id = idInt;
             }
             else
             {

@@ -75,7 +75,7 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             }
         }
 
-        public static bool StopService(string serviceName, out object errorMessage)
+        public static bool StopService(string serviceName, out string errorMessage)
         {
             errorMessage = string.Empty;
             try

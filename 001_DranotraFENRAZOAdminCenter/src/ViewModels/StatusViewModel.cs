@@ -531,28 +531,28 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
                 }
 
                 //Controllo presenza servizio PBIEgwService
-                var serviceDataGateawayPrerequisite = Prerequisites.FirstOrDefault(p => p.Code == PrerequisiteCode.DataGatewayService.ToString());
-                if (serviceDataGateawayPrerequisite != null)
+                var serviceDataGatewayPrerequisite = Prerequisites.FirstOrDefault(p => p.Code == PrerequisiteCode.DataGatewayService.ToString());
+                if (serviceDataGatewayPrerequisite != null)
                 {
                     // The gateway counts as present once the service is installed, whatever state
                     // it is in; that state only goes into the message.
                     var serviceStatus = Util.CheckServiceStatus(Constants.DataGatewayServiceName, out bool isInstalled, out string message);
                     if (isInstalled)
                     {
-                        serviceDataGateawayPrerequisite.IsSatisfied = true;
-                        serviceDataGateawayPrerequisite.Status = STATUS_OK;
-                        serviceDataGateawayPrerequisite.Message = $"Data Gateway (Standard mode) installato. Stato: {serviceStatus}";
+                        serviceDataGatewayPrerequisite.IsSatisfied = true;
+                        serviceDataGatewayPrerequisite.Status = STATUS_OK;
+                        serviceDataGatewayPrerequisite.Message = $"Data Gateway (Standard mode) installato. Stato: {serviceStatus}";
                     }
                     else
                     {
-                        serviceDataGateawayPrerequisite.IsSatisfied = false;
-                        serviceDataGateawayPrerequisite.Status = STATUS_WARNING;
-                        serviceDataGateawayPrerequisite.Message = $"Data Gateway (Standard mode) NON installato. Installare Power BI Data Gateway (Standard mode)." + Environment.NewLine +
+                        serviceDataGatewayPrerequisite.IsSatisfied = false;
+                        serviceDataGatewayPrerequisite.Status = STATUS_WARNING;
+                        serviceDataGatewayPrerequisite.Message = $"Data Gateway (Standard mode) NON installato. Installare Power BI Data Gateway (Standard mode)." + Environment.NewLine +
                             @"Al termine dell'installazione, quando viene richiesto di inserire l'indirizzo email, cliccare su ""Annulla"" e procedere con l'associazione dal tab ""Gateway"" dell'Admin Center.";
 
-                        serviceDataGateawayPrerequisite.CanExecuteCommand = true;
-                        serviceDataGateawayPrerequisite.CommandButtonText = "Apri pagina download";
-                        serviceDataGateawayPrerequisite.CommandArgument = "https://go.microsoft.com/fwlink/?linkid=856106";
+                        serviceDataGatewayPrerequisite.CanExecuteCommand = true;
+                        serviceDataGatewayPrerequisite.CommandButtonText = "Apri pagina download";
+                        serviceDataGatewayPrerequisite.CommandArgument = "https://go.microsoft.com/fwlink/?linkid=856106";
                     }
 
                 }

@@ -16,10 +16,10 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
 
             // Both keys are exported as PKCS#1 PEM text. The service gets the public key, and the
             // reader decrypts with the private one.
-            var filePublic = rsa.ExportRSAPublicKeyPem();
-            var filePrivate = rsa.ExportRSAPrivateKeyPem();
+            var publicKeyPem = rsa.ExportRSAPublicKeyPem();
+            var privateKeyPem = rsa.ExportRSAPrivateKeyPem();
 
-            return (filePublic, filePrivate);
+            return (publicKeyPem, privateKeyPem);
         }
 
     }
