@@ -18,8 +18,6 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
         /// </summary>
         public async Task<bool> Configure(string licenseNumber, string gatewayName, string machineName, bool forceReconfigure, string baseUrlApi)
         {
-            var tempScriptPath = string.Empty;
-
             try
             {
                 // The client is not disposed in this method.
@@ -111,12 +109,6 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
                 Console.WriteLine("ERROR: " + ex.Message);
                 return false;
             }
-            finally
-            {
-                // tempScriptPath is never reassigned here, so this call always gets an empty path
-                // and does nothing. The helper methods delete their own scripts.
-                UtilFile.DeleteFile(tempScriptPath);
-            }
         }
 
         /// <summary>
@@ -153,10 +145,6 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
                 }
 
                 await UtilPowershell.RunScriptAsync(tempScriptPath, sbArgs.ToString(), AppendLine);
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -203,10 +191,6 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator
                 // The finally block removes the certificate again, so this first removal only
                 // clears it earlier on success.
                 UtilCertificate.RemoveFromCertStore();
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {

@@ -46,29 +46,22 @@ namespace Dranotra.FENRAZO.AdminCenter.Infrastructure
             using (SqlConnection conn = new SqlConnection(adminConnectionStringToMaster))
             {
                 conn.Open();
-                try
+                // CREATE/ALTER LOGIN does not accept a variable for PASSWORD, so the password
+                // is inlined as an N'...' literal with quotes doubled. The 514 length covers
+                // 256 characters that are all quotes (512) plus the two enclosing quotes. The
+                // login is enabled whether it was created or altered.
+                using (SqlCommand cmd = new SqlCommand("\r\nDECLARE @pwdLiteral nvarchar(514) = N'''' + REPLACE(@loginPassword, N'''', N'''''') + N'''';\r\nDECLARE @Sql nvarchar(max);\r\n\r\nIF EXISTS (SELECT 1 FROM sys.sql_logins WHERE name = @loginName)\r\nBEGIN\r\n    -- Login esiste: aggiorna password/policy\r\n    SET @Sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) +\r\n               N' WITH PASSWORD = ' + @pwdLiteral +\r\n               N', CHECK_POLICY = ON, CHECK_EXPIRATION = OFF;';\r\n    EXEC (@Sql);\r\nEND\r\nELSE\r\nBEGIN\r\n    -- Crea login\r\n    SET @Sql = N'CREATE LOGIN ' + QUOTENAME(@loginName) +\r\n               N' WITH PASSWORD = ' + @pwdLiteral +\r\n               N', CHECK_POLICY = ON, CHECK_EXPIRATION = OFF;';\r\n    EXEC (@Sql);\r\nEND\r\n\r\n-- Abilita in ogni caso\r\nSET @Sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' ENABLE;';\r\nEXEC (@Sql);\r\n", conn))
                 {
-                    // CREATE/ALTER LOGIN does not accept a variable for PASSWORD, so the password
-                    // is inlined as an N'...' literal with quotes doubled. The 514 length covers
-                    // 256 characters that are all quotes (512) plus the two enclosing quotes. The
-                    // login is enabled whether it was created or altered.
-                    using (SqlCommand cmd = new SqlCommand("\r\nDECLARE @pwdLiteral nvarchar(514) = N'''' + REPLACE(@loginPassword, N'''', N'''''') + N'''';\r\nDECLARE @Sql nvarchar(max);\r\n\r\nIF EXISTS (SELECT 1 FROM sys.sql_logins WHERE name = @loginName)\r\nBEGIN\r\n    -- Login esiste: aggiorna password/policy\r\n    SET @Sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) +\r\n               N' WITH PASSWORD = ' + @pwdLiteral +\r\n               N', CHECK_POLICY = ON, CHECK_EXPIRATION = OFF;';\r\n    EXEC (@Sql);\r\nEND\r\nELSE\r\nBEGIN\r\n    -- Crea login\r\n    SET @Sql = N'CREATE LOGIN ' + QUOTENAME(@loginName) +\r\n               N' WITH PASSWORD = ' + @pwdLiteral +\r\n               N', CHECK_POLICY = ON, CHECK_EXPIRATION = OFF;';\r\n    EXEC (@Sql);\r\nEND\r\n\r\n-- Abilita in ogni caso\r\nSET @Sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' ENABLE;';\r\nEXEC (@Sql);\r\n", conn))
+                    // Names longer than 128 characters do not fit this parameter or QUOTENAME.
+                    cmd.Parameters.Add(new SqlParameter("@loginName", SqlDbType.NVarChar, 128)
                     {
-                        // Names longer than 128 characters do not fit this parameter or QUOTENAME.
-                        cmd.Parameters.Add(new SqlParameter("@loginName", SqlDbType.NVarChar, 128)
-                        {
-                            Value = loginName?.Trim() ?? string.Empty
-                        });
-                        cmd.Parameters.Add(new SqlParameter("@loginPassword", SqlDbType.NVarChar, 256)
-                        {
-                            Value = loginPassword ?? string.Empty
-                        });
-                        cmd.ExecuteNonQuery();
-                    }
-                }
-                catch
-                {
-                    throw;
+                        Value = loginName?.Trim() ?? string.Empty
+                    });
+                    cmd.Parameters.Add(new SqlParameter("@loginPassword", SqlDbType.NVarChar, 256)
+                    {
+                        Value = loginPassword ?? string.Empty
+                    });
+                    cmd.ExecuteNonQuery();
                 }
             }
         }

@@ -30,22 +30,15 @@ namespace Dranotra.FENRAZO.AdminCenter.ViewModels
         /// </summary>
         public bool CanExecute(object parameter) => _canExecute?.Invoke(parameter) ?? true;
         /// <summary>
-        /// This is async void because ICommand.Execute returns void. A rethrown exception reaches
-        /// the dispatcher as unhandled instead of a caller.
+        /// This is async void because ICommand.Execute returns void. An exception reaches the
+        /// dispatcher as unhandled instead of a caller.
         /// </summary>
         public async void Execute(object parameter)
         {
-            try
-            {
-                if (_action != null)
-                    _action(parameter);
-                else if (_asyncAction != null)
-                    await _asyncAction(parameter);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            if (_action != null)
+                _action(parameter);
+            else if (_asyncAction != null)
+                await _asyncAction(parameter);
         }
 
         public event EventHandler CanExecuteChanged

@@ -13,30 +13,23 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
         /// </summary>
         public static void InstallInCertStore(X509Certificate2 certificate)
         {
-            try
+            using X509Store store = new(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+
+            // Cerca cert precedenti con lo stesso subject
+            var existing = store.Certificates
+                .Find(X509FindType.FindBySubjectName, Constants.CertName, validOnly: false);
+
+            // Every match is removed, including expired ones, because validOnly is false, so
+            // at most the new certificate remains.
+            foreach (var c in existing)
             {
-                using X509Store store = new(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadWrite);
-
-                // Cerca cert precedenti con lo stesso subject
-                var existing = store.Certificates
-                    .Find(X509FindType.FindBySubjectName, Constants.CertName, validOnly: false);
-
-                // Every match is removed, including expired ones, because validOnly is false, so
-                // at most the new certificate remains.
-                foreach (var c in existing)
-                {
-                    store.Remove(c);
-                    c.Dispose();
-                }
-
-                // Aggiungi il nuovo certificato al store
-                store.Add(certificate);
+                store.Remove(c);
+                c.Dispose();
             }
-            catch (Exception)
-            {
-                throw;
-            }
+
+            // Aggiungi il nuovo certificato al store
+            store.Add(certificate);
         }
 
         /// <summary>
@@ -44,24 +37,17 @@ namespace Dranotra.FENRAZO.DranotraGatewayConfigurator.Util
         /// </summary>
         public static void RemoveFromCertStore()
         {
-            try
-            {
-                using X509Store store = new(StoreName.My, StoreLocation.CurrentUser);
-                store.Open(OpenFlags.ReadWrite);
+            using X509Store store = new(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
 
-                // The subject lookup is a substring match, so this removes every certificate whose
-                // subject contains this name.
-                var existing = store.Certificates.Find(X509FindType.FindBySubjectName, Constants.CertName, validOnly: false);
+            // The subject lookup is a substring match, so this removes every certificate whose
+            // subject contains this name.
+            var existing = store.Certificates.Find(X509FindType.FindBySubjectName, Constants.CertName, validOnly: false);
 
-                foreach (var c in existing)
-                {
-                    store.Remove(c);
-                    c.Dispose();
-                }
-            }
-            catch (Exception)
+            foreach (var c in existing)
             {
-                throw;
+                store.Remove(c);
+                c.Dispose();
             }
         }
     }
