@@ -19,10 +19,8 @@ internal class CertificateManager
         return store.Certificates
             .Find(X509FindType.FindBySubjectName, "Dranotra Device Id", validOnly: false)
             .Where(c => new DateTimeOffset(c.NotAfter) > DateTimeOffset.UtcNow)
-            .Where(c => c.Extensions
-                 .Any(e => e.Oid?.Value == Custom.HwDeviceId.Value))
-            .Where(c => c.Extensions
-                 .Any(e => e.Oid?.Value == Custom.SwDeviceId.Value))
+            .Where(c => c.Extensions.Any(e => e.Oid?.Value == Custom.HwDeviceId.Value))
+            .Where(c => c.Extensions.Any(e => e.Oid?.Value == Custom.SwDeviceId.Value))
             .Where(c => c.IsEkuPresent(Custom.DranotraSqlClient.Value))
             .OrderByDescending(c => c.NotBefore)
             .FirstOrDefault();
